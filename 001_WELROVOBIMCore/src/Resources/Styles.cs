@@ -1,4 +1,3 @@
-using MaterialDesignColors;
 using System;
 using System.Collections.Generic;
 using System.Windows;

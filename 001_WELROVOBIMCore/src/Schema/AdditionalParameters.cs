@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using WELROVO.BIM.Core.Utility.JsonUtility;
+using WELROVO.BIM.Core.Utility;
 
 
 namespace WELROVO.BIM.Core.Schema
