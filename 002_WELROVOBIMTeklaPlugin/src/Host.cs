@@ -331,7 +331,16 @@ namespace WELROVO.BIM.TeklaPlugin
             try
             {
                 Logger.Information("Starting IFC export...");
-                return await _ifcExportHandler.ExportIfc(progress, ifcExportOptions);
+                var path = await _ifcExportHandler.ExportIfc(progress, ifcExportOptions);
+                // Failed exports that did not throw are reported here; thrown ones in the catch.
+                if (path.Length == 0)
+                {
+                    OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
+                        WELROVO.BIM.Core.Data.ErrorType.IfcExportFailed,
+                        message: "IFC export failed. Check the log for details."
+                    ));
+                }
+                return path;
             }
             catch (Exception ex)
             {

@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 using Tekla.Structures.Model.Operations;
 using WELROVO.BIM.Core.Core;
 using WELROVO.BIM.Core;
-using WELROVO.BIM.Core.API;
-using WELROVO.BIM.Core.Utilities;
+using WELROVO.BIM.Core.Api;
+using WELROVO.BIM.Core.Utility;
 
 namespace WELROVO.BIM.TeklaPlugin.Handlers
 {
