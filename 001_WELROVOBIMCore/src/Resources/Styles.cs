@@ -8,8 +8,11 @@ namespace WELROVO.BIM.Core.Resources
 {
     public partial class Styles : ResourceDictionary
     {
-        // Singleton-style static instance so it's usable from any XAML or code.
-        public static Styles Instance { get; } = new Styles();
+        private static Styles _instance;
+
+        // Singleton-style static instance so it's usable from any XAML or code. It is built on first
+        // read, so a FontOverrideUri set before then applies to it.
+        public static Styles Instance => _instance ??= new Styles();
 
         /// <summary>
         /// URI to an external ResourceDictionary that overrides font definitions.
