@@ -61,29 +61,29 @@ namespace WELROVO.BIM.TeklaPlugin
             services.AddSingleton<MainWindowViewModel>();
             services.AddSingleton<AuthenticatorApiService>();
             // All four typed clients share the same base address, version header, key header and
-            // JSON Accept header.
-            services.AddHttpClient<AccountApiService>("api", client =>
+            // JSON Accept header; each is named after its type, so only its own set-up runs on it.
+            services.AddHttpClient<AccountApiService>(client =>
             {
                 client.BaseAddress = new Uri(apiConfig.BaseUrl);
                 client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
                 client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             });
-            services.AddHttpClient<ConnectionApiService>("api", client =>
+            services.AddHttpClient<ConnectionApiService>(client =>
             {
                 client.BaseAddress = new Uri(apiConfig.BaseUrl);
                 client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
                 client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             });
-            services.AddHttpClient<ProjectApiService>("api", client =>
+            services.AddHttpClient<ProjectApiService>(client =>
             {
                 client.BaseAddress = new Uri(apiConfig.BaseUrl);
                 client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
                 client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             });
-            services.AddHttpClient<StorageApiService>("api", client =>
+            services.AddHttpClient<StorageApiService>(client =>
             {
                 client.BaseAddress = new Uri(apiConfig.BaseUrl);
                 client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
@@ -234,8 +234,8 @@ namespace WELROVO.BIM.TeklaPlugin
                     progress?.Report((current, total, percent, message));
                 }
 
-                // The per-call handler is added for this import only; an exception thrown before
-                // the later removal leaves it attached.
+                // The per-call handler is added for this import only; the finally block detaches it
+                // whether or not the apply throws.
                 _steelConnectionHandler.ProgressAdvanced += progressHandler;
 
                 int duplicateConnections = 0;
@@ -243,23 +243,30 @@ namespace WELROVO.BIM.TeklaPlugin
                 // so it is read after ApplyConnectionsFromJson returns.
                 _steelConnectionHandler.DuplicateConnections = (count) => duplicateConnections = count;
 
-                var success = await Task.Run(() =>
+                bool success;
+                try
                 {
-                    var result = _steelConnectionHandler.ApplyConnectionsFromJson(jsonString);
-                    if (duplicateConnections > 0)
+                    success = await Task.Run(() =>
                     {
-                        OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                            Core.Data.ErrorType.DuplicateConnections,
-                            duplicateConnections
-                        ));
-                        // Any duplicate makes the import report failure even if the apply itself
-                        // succeeded.
-                        result = false;
-                    }
+                        var result = _steelConnectionHandler.ApplyConnectionsFromJson(jsonString);
+                        if (duplicateConnections > 0)
+                        {
+                            OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
+                                Core.Data.ErrorType.DuplicateConnections,
+                                duplicateConnections
+                            ));
+                            // Any duplicate makes the import report failure even if the apply itself
+                            // succeeded.
+                            result = false;
+                        }
 
-                    return result;
-                });
-                _steelConnectionHandler.ProgressAdvanced -= progressHandler;
+                        return result;
+                    });
+                }
+                finally
+                {
+                    _steelConnectionHandler.ProgressAdvanced -= progressHandler;
+                }
 
                 // Reports 100 percent even when success is false.
                 PercentageComplete?.Invoke(100);
