@@ -374,7 +374,7 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
             _logger.Information($"Starting individual steel connection import: {data.Connections.Count} steel connections.");
 
             // Works on a snapshot list, so entries removed by the duplicate pass are not present.
-            var connections = data.Connections?.Values.ToList() ?? new List<global::WELROVO.BIM.Core.Schema.Connection>();
+            var connections = data.Connections?.Values.ToList() ?? new List<WELROVO.BIM.Core.Schema.Connection>();
 
             int totalCount = connections.Count;
             int count = 0;
@@ -565,7 +565,7 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
             return true;
         }
 
-        private Connection CreateConnectionFromDefinition(ConnectionDefinition def, ModelObject primary, ModelObject secondary, global::WELROVO.BIM.Core.Schema.Connection connItem)
+        private Connection CreateConnectionFromDefinition(ConnectionDefinition def, ModelObject primary, ModelObject secondary, WELROVO.BIM.Core.Schema.Connection connItem)
         {
             Connection teklaConnection = new Connection();
 
@@ -611,10 +611,7 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
 
             foreach (var kvp in group.Parameters)
             {
-                string key = kvp.Key;
-                JsonValue val = kvp.Value;
-
-                SetConnectionAttribute(connection, key, val);
+                SetConnectionAttribute(connection, kvp.Key, kvp.Value);
             }
         }
 
@@ -676,12 +673,9 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
                 try
                 {
                     // QA log values are written as strings.
-                    var key = kvp.Key;
                     // Non-string values are written through ToString, and a null becomes an empty
                     // string.
-                    var value = kvp.Value?.ToString() ?? string.Empty;
-
-                    connection.SetUserProperty(key, value);
+                    connection.SetUserProperty(kvp.Key, kvp.Value?.ToString() ?? string.Empty);
                 }
                 catch (Exception ex)
                 {
@@ -692,7 +686,7 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
 
         private void ApplyConnectionStatusToSecondaryEnd(
             ModelObject primary, ModelObject secondary,
-            System.Nullable<ObneTixStatusEnum> cxStatus, string cxFramingConditionCategory)
+            ObneTixStatusEnum? cxStatus, string cxFramingConditionCategory)
         {
             try
             {
@@ -724,7 +718,7 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
 
         private void ApplyConnectionStatusToPrimaryEnd(
             ModelObject primary, ModelObject secondary,
-            System.Nullable<ObneTixStatusEnum> cxStatus, string cxFramingConditionCategory)
+            ObneTixStatusEnum? cxStatus, string cxFramingConditionCategory)
         {
             try
             {
