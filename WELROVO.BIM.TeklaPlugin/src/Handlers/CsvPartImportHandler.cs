@@ -223,15 +223,14 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
                 return false;
             }
 
-            // The underscore on created_ keeps the part counter apart from the bool created above.
-            int created_ = 0, failed = 0;
+            int createdCount = 0, failed = 0;
             for (int i = 0; i < rows.Count; i++)
             {
                 var row = rows[i];
                 try
                 {
                     CreatePart(model, row);
-                    created_++;
+                    createdCount++;
                 }
                 catch (Exception ex)
                 {
@@ -247,12 +246,12 @@ namespace WELROVO.BIM.TeklaPlugin.Handlers
 
             // Nothing is committed when every row failed, so a model with no parts is left
             // uncommitted.
-            if (created_ > 0)
+            if (createdCount > 0)
                 model.CommitChanges();
 
-            string summary = $"Done — {created_} part(s) created" + (failed > 0 ? $", {failed} failed." : ".");
+            string summary = $"Done — {createdCount} part(s) created" + (failed > 0 ? $", {failed} failed." : ".");
             Logger.Information("Stick model import complete: {Created} created, {Failed} failed, model at {Folder}",
-                created_, failed, modelFolder);
+                createdCount, failed, modelFolder);
             progress?.Report((100, summary));
             ProgressUpdated?.Invoke(summary);
 
