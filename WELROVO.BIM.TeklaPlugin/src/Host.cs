@@ -9,9 +9,13 @@ using System.Windows.Media;
 using WELROVO.BIM.Core;
 using WELROVO.BIM.Core.Api;
 using WELROVO.BIM.Core.Core;
+using WELROVO.BIM.Core.Data;
 using WELROVO.BIM.Core.Resources;
+using WELROVO.BIM.Core.Schema;
 using WELROVO.BIM.Core.UI;
 using WELROVO.BIM.Core.UI.ViewModels;
+using WELROVO.BIM.Core.Utility;
+using WELROVO.BIM.TeklaPlugin.Handlers;
 using WELROVO.BIM.TeklaPlugin.UI;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -176,13 +180,13 @@ namespace WELROVO.BIM.TeklaPlugin
     {
         private readonly Tekla.Structures.Model.Model _teklaModel = new();
 
-        private readonly WELROVO.BIM.TeklaPlugin.Handlers.SteelConnectionHandler _steelConnectionHandler;
-        private readonly WELROVO.BIM.TeklaPlugin.Handlers.IfcExportHandler _ifcExportHandler;
-        private readonly WELROVO.BIM.TeklaPlugin.Handlers.CsvPartImportHandler _csvPartImportHandler;
+        private readonly SteelConnectionHandler _steelConnectionHandler;
+        private readonly IfcExportHandler _ifcExportHandler;
+        private readonly CsvPartImportHandler _csvPartImportHandler;
         public Action<int> CurrentConnectionNumber { get; set; }
         public Action<int> PercentageComplete { get; set; }
         public Action<string> ProgressMessage { get; set; }
-        public Action<WELROVO.BIM.Core.Data.ErrorResult> OnError { get; set; }
+        public Action<ErrorResult> OnError { get; set; }
 
         public event Action<string> ProgressUpdated;
 
@@ -251,8 +255,8 @@ namespace WELROVO.BIM.TeklaPlugin
                         var result = _steelConnectionHandler.ApplyConnectionsFromJson(jsonString);
                         if (duplicateConnections > 0)
                         {
-                            OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                                Core.Data.ErrorType.DuplicateConnections,
+                            OnError?.Invoke(new ErrorResult(
+                                ErrorType.DuplicateConnections,
                                 duplicateConnections
                             ));
                             // Any duplicate makes the import report failure even if the apply itself
@@ -278,8 +282,8 @@ namespace WELROVO.BIM.TeklaPlugin
             catch (Exception ex)
             {
                 Logger.Error(ex, "Steel connection import failed");
-                OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                    WELROVO.BIM.Core.Data.ErrorType.ImportFailed,
+                OnError?.Invoke(new ErrorResult(
+                    ErrorType.ImportFailed,
                     message: $"Steel connection import failed: {ex.Message}"
                 ));
                 return false;
@@ -324,8 +328,8 @@ namespace WELROVO.BIM.TeklaPlugin
             catch (Exception ex)
             {
                 Logger.Error(ex, "Removal of previously applied steel connections failed");
-                OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                    WELROVO.BIM.Core.Data.ErrorType.ImportFailed,
+                OnError?.Invoke(new ErrorResult(
+                    ErrorType.ImportFailed,
                     message: $"Could not remove the existing connections: {ex.Message}"));
                 // Zero on failure cannot be told apart from a run that removed nothing, except by
                 // the OnError report.
@@ -333,7 +337,7 @@ namespace WELROVO.BIM.TeklaPlugin
             }
         }
 
-        public async Task<string> ExportIfc(IProgress<(int Current, string Message)> progress, Core.Core.IfcExportOptions ifcExportOptions)
+        public async Task<string> ExportIfc(IProgress<(int Current, string Message)> progress, IfcExportOptions ifcExportOptions)
         {
             try
             {
@@ -342,8 +346,8 @@ namespace WELROVO.BIM.TeklaPlugin
                 // Failed exports that did not throw are reported here; thrown ones in the catch.
                 if (path.Length == 0)
                 {
-                    OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                        WELROVO.BIM.Core.Data.ErrorType.IfcExportFailed,
+                    OnError?.Invoke(new ErrorResult(
+                        ErrorType.IfcExportFailed,
                         message: "IFC export failed. Check the log for details."
                     ));
                 }
@@ -352,8 +356,8 @@ namespace WELROVO.BIM.TeklaPlugin
             catch (Exception ex)
             {
                 Logger.Error(ex, "ExportIfc failed");
-                OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                    WELROVO.BIM.Core.Data.ErrorType.IfcExportFailed,
+                OnError?.Invoke(new ErrorResult(
+                    ErrorType.IfcExportFailed,
                     message: $"IFC export failed: {ex.Message}"
                 ));
                 return string.Empty;
@@ -364,29 +368,29 @@ namespace WELROVO.BIM.TeklaPlugin
         {
             try
             {
-                var model = WELROVO.BIM.Core.Utility.JsonUtility.Deserialize<WELROVO.BIM.Core.Schema.PredictedConnectionDataset>(jsonString);
+                var model = JsonUtility.Deserialize<PredictedConnectionDataset>(jsonString);
                 // Null data or a null connection set counts as zero.
                 return model?.Connections?.Count() ?? 0;
             }
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to get connections count from data");
-                OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                    Core.Data.ErrorType.ParseData,
+                OnError?.Invoke(new ErrorResult(
+                    ErrorType.ParseData,
                     message: $"Error parsing data: {ex.Message}"
                 ));
                 return 0;
             }
         }
 
-        public Core.Data.ConnectionStatistics GetConnectionStatistics(string jsonString)
+        public ConnectionStatistics GetConnectionStatistics(string jsonString)
         {
             try
             {
-                var model = WELROVO.BIM.Core.Utility.JsonUtility.Deserialize<WELROVO.BIM.Core.Schema.PredictedConnectionDataset>(jsonString);
+                var model = JsonUtility.Deserialize<PredictedConnectionDataset>(jsonString);
                 var connections = model?.Connections?.Values;
                 if (connections == null)
-                    return Core.Data.ConnectionStatistics.Empty;
+                    return ConnectionStatistics.Empty;
 
                 int total = 0, rejected = 0, newSuggestions = 0, updatedDims = 0;
                 foreach (var connection in connections)
@@ -394,27 +398,27 @@ namespace WELROVO.BIM.TeklaPlugin
                     total++;
                     switch (connection.CxStatus)
                     {
-                        case WELROVO.BIM.Core.Schema.ObneTixStatusEnum.REJECTED:
+                        case ObneTixStatusEnum.REJECTED:
                             rejected++;
                             break;
-                        case WELROVO.BIM.Core.Schema.ObneTixStatusEnum.NEW_GENERATED:
+                        case ObneTixStatusEnum.NEW_GENERATED:
                             newSuggestions++;
                             break;
-                        case WELROVO.BIM.Core.Schema.ObneTixStatusEnum.EXISTING_APPROVED:
+                        case ObneTixStatusEnum.EXISTING_APPROVED:
                         // Approved and dimension-updated existing connections are both counted as
                         // updated dimensions; any other status only adds to the total.
-                        case WELROVO.BIM.Core.Schema.ObneTixStatusEnum.EXISTING_DIMS_UPDATED:
+                        case ObneTixStatusEnum.EXISTING_DIMS_UPDATED:
                             updatedDims++;
                             break;
                     }
                 }
 
-                return new Core.Data.ConnectionStatistics(total, rejected, newSuggestions, updatedDims);
+                return new ConnectionStatistics(total, rejected, newSuggestions, updatedDims);
             }
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to get connection statistics from data");
-                return Core.Data.ConnectionStatistics.Empty;
+                return ConnectionStatistics.Empty;
             }
         }
 
@@ -422,7 +426,7 @@ namespace WELROVO.BIM.TeklaPlugin
         {
             try
             {
-                var data = WELROVO.BIM.Core.Utility.JsonUtility.Deserialize<WELROVO.BIM.Core.Schema.PredictedConnectionDataset>(jsonString);
+                var data = JsonUtility.Deserialize<PredictedConnectionDataset>(jsonString);
                 var connections = data.Connections.Values.ToList();
                 bool found = false;
 
@@ -434,11 +438,11 @@ namespace WELROVO.BIM.TeklaPlugin
 
 
                     var primaryObject = _teklaModel.SelectModelObject(_teklaModel.GetIdentifierByGUID(connections[i].PrimaryGuid));
-                    var detail1Object = _teklaModel.SelectModelObject(_teklaModel.GetIdentifierByGUID(connections[i].SecondaryGuid));
+                    var secondaryObject = _teklaModel.SelectModelObject(_teklaModel.GetIdentifierByGUID(connections[i].SecondaryGuid));
 
                     // One connection whose primary and secondary objects both exist in the model
                     // is enough to pass.
-                    if (primaryObject != null && detail1Object != null)
+                    if (primaryObject != null && secondaryObject != null)
                     {
                         found = true;
                         break;
@@ -451,8 +455,8 @@ namespace WELROVO.BIM.TeklaPlugin
                 }
                 else
                 {
-                    OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                        Core.Data.ErrorType.ValidationFailed,
+                    OnError?.Invoke(new ErrorResult(
+                        ErrorType.ValidationFailed,
                         message: "No valid model objects found for the provided connections."
                     ));
                 }
@@ -463,7 +467,7 @@ namespace WELROVO.BIM.TeklaPlugin
             {
                 Logger.Error(ex, "Data validation failed");
                 // A null data set or missing connections land here as a parse error.
-                OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(Core.Data.ErrorType.ParseData));
+                OnError?.Invoke(new ErrorResult(ErrorType.ParseData));
                 return Task.FromResult(false);
             }
         }
@@ -497,8 +501,8 @@ namespace WELROVO.BIM.TeklaPlugin
                 // the catch.
                 if (!success)
                 {
-                    OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                        Core.Data.ErrorType.ImportFailed,
+                    OnError?.Invoke(new ErrorResult(
+                        ErrorType.ImportFailed,
                         message: "Stick-model CSV import finished with errors. Check the log for details."
                     ));
                 }
@@ -507,8 +511,8 @@ namespace WELROVO.BIM.TeklaPlugin
             catch (Exception ex)
             {
                 Logger.Error(ex, "Stick-model CSV import failed");
-                OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                    Core.Data.ErrorType.ImportFailed,
+                OnError?.Invoke(new ErrorResult(
+                    ErrorType.ImportFailed,
                     message: $"Stick-model CSV import failed: {ex.Message}"
                 ));
                 return false;
@@ -523,8 +527,8 @@ namespace WELROVO.BIM.TeklaPlugin
                 var success = await _csvPartImportHandler.ImportPartsJsonAsync(partsJson, projectName, progress);
                 if (!success)
                 {
-                    OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                        Core.Data.ErrorType.ImportFailed,
+                    OnError?.Invoke(new ErrorResult(
+                        ErrorType.ImportFailed,
                         message: "Stick-model import from project finished with errors. Check the log for details."
                     ));
                 }
@@ -533,8 +537,8 @@ namespace WELROVO.BIM.TeklaPlugin
             catch (Exception ex)
             {
                 Logger.Error(ex, "Stick-model import from project failed");
-                OnError?.Invoke(new WELROVO.BIM.Core.Data.ErrorResult(
-                    Core.Data.ErrorType.ImportFailed,
+                OnError?.Invoke(new ErrorResult(
+                    ErrorType.ImportFailed,
                     message: $"Stick-model import from project failed: {ex.Message}"
                 ));
                 return false;
