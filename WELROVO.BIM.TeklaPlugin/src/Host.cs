@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
@@ -64,36 +63,12 @@ namespace WELROVO.BIM.TeklaPlugin
             services.AddTransient<IBimService, TeklaBimService>();
             services.AddSingleton<MainWindowViewModel>();
             services.AddSingleton<AuthenticatorApiService>();
-            // All four typed clients share the same base address, version header, key header and
-            // JSON Accept header; each is named after its type, so only its own set-up runs on it.
-            services.AddHttpClient<AccountApiService>(client =>
-            {
-                client.BaseAddress = new Uri(apiConfig.BaseUrl);
-                client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
-                client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
-                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            });
-            services.AddHttpClient<ConnectionApiService>(client =>
-            {
-                client.BaseAddress = new Uri(apiConfig.BaseUrl);
-                client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
-                client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
-                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            });
-            services.AddHttpClient<ProjectApiService>(client =>
-            {
-                client.BaseAddress = new Uri(apiConfig.BaseUrl);
-                client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
-                client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
-                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            });
-            services.AddHttpClient<StorageApiService>(client =>
-            {
-                client.BaseAddress = new Uri(apiConfig.BaseUrl);
-                client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
-                client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
-                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            });
+            // All four typed clients get the same base address and headers from ApiConfiguration;
+            // each is named after its type, so that set-up runs once on it.
+            services.AddHttpClient<AccountApiService>(apiConfig.ConfigureClient);
+            services.AddHttpClient<ConnectionApiService>(apiConfig.ConfigureClient);
+            services.AddHttpClient<ProjectApiService>(apiConfig.ConfigureClient);
+            services.AddHttpClient<StorageApiService>(apiConfig.ConfigureClient);
             services.AddTransient<HostWindow>();
             _serviceProvider = services.BuildServiceProvider();
         }

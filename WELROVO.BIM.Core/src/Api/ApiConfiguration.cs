@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using Newtonsoft.Json;
 
 namespace WELROVO.BIM.Core.Api
@@ -25,5 +28,14 @@ namespace WELROVO.BIM.Core.Api
 
         /// <summary>Sent as the x-api-key header.</summary>
         public string ApiKey { get; set; }
+
+        /// <summary>Points <paramref name="client"/> at the API, with the version, key and JSON Accept headers.</summary>
+        public void ConfigureClient(HttpClient client)
+        {
+            client.BaseAddress = new Uri(BaseUrl);
+            client.DefaultRequestHeaders.Add("Api-Version", ApiVersion);
+            client.DefaultRequestHeaders.Add("x-api-key", ApiKey);
+            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -32,11 +31,8 @@ namespace WELROVO.BIM.Core.Utility
             {
                 try
                 {
-                    var apiConfig = new ApiConfiguration();
-                    using var client = new HttpClient { BaseAddress = new Uri(apiConfig.BaseUrl) };
-                    client.DefaultRequestHeaders.Add("Api-Version", apiConfig.ApiVersion);
-                    client.DefaultRequestHeaders.Add("x-api-key", apiConfig.ApiKey);
-                    client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    using var client = new HttpClient();
+                    new ApiConfiguration().ConfigureClient(client);
 
                     string body = await client.GetStringAsync($"plugins/{host}/minimum-version");
                     var minimum = Version.Parse(body.Trim().Trim('"'));
